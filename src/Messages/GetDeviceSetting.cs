@@ -1,0 +1,9 @@
+namespace DeviceCommunication.Messages
+{
+    /// <summary>
+    /// Carries no data.
+    /// </summary>
+    internal sealed class GetDeviceSetting
+    {
+    }
+}

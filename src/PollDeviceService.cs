@@ -1,0 +1,115 @@
+using System;
+using System.Net;
+using System.Threading;
+using System.Threading.Tasks;
+using AgentModel.Contract;
+using DeviceCommunication.Messages;
+using FunctionalProgramming;
+using PlcCommunicationLibrary.Public;
+using static DeviceCommunication.Properties.Resources;
+
+namespace DeviceCommunication;
+
+internal partial class PollDeviceService : IPollDeviceService
+{
+    private readonly IRpcJsonCommunication _rpcJsonCommunication;
+    private readonly IDelayService _delayService;
+
+    public PollDeviceService(
+        IRpcJsonCommunication rpcJsonCommunication,
+        IDelayService delayService)
+    {
+        _rpcJsonCommunication = rpcJsonCommunication;
+        _delayService = delayService;
+    }
+
+    public Task Handle(StartPolling c)
+    {
+        var token = c.Token;
+        var onPollingFailure = c.OnPollingFailure;
+        var sender = c.Sender;
+        var settings = new DeviceSetting(
+            c.Login,
+            c.Password,
+            c.Address.IpAddress,
+            c.Address.Port,
+            c.DeviceInformation.TargetId,
+            c.DeviceInformation.TargetVersion,
+            c.DeviceInformation.Modification);
+
+        // The chain stops at the first failing step, so login is tried only after the device
+        // answers, and the auto-run flag is read only with a live session that is then logged out
+        // again.
+        return ParseSetting(settings.IpAddress, settings.Port)
+            .Bind(tuple => _rpcJsonCommunication.IsConnected(tuple.Ip, tuple.Port, token), token)
+            .Bind(
+                plcInfo => _rpcJsonCommunication
+                    .Login(settings, token)
+                    .Bind(
+                        session => _rpcJsonCommunication
+                            .IsAutoRunEnabled(session, token)
+                            .Bind(
+                                isAutoRunEnabled => _rpcJsonCommunication
+                                    .Logout(session, token)
+                                    .Map(_ => (isAutoRunEnabled, plcInfo), token),
+                                token),
+                        token),
+                token)
+            .Match(
+                async tuple =>
+                {
+                    // Only a full success reports a result and schedules the next poll; any
+                    // failure ends this polling chain after reporting through the failure
+                    // callback.
+                    await sender.Send(
+                        PollingResult.AsSuccessful(
+                            tuple.plcInfo.Hostname,
+                            tuple.plcInfo.FirmwareVersion,
+                            tuple.plcInfo.Model,
+                            tuple.plcInfo.Modification,
+                            tuple.plcInfo.IsRunning,
+                            tuple.isAutoRunEnabled));
+                    // The next cycle is not awaited here, so this handler returns while the
+                    // two-second wait runs in the background.
+                    StartNext(sender, token);
+                },
+                exception => exception switch
+                {
+                    PlcCommunicationLibrary.Public.Exceptions.CommunicationTimeoutException =>
+                        onPollingFailure.Invoke(new DeviceInfo(CommunicationTimeoutErrorTitle,
+                            CheckCredentionalsErrorMessage)),
+                    PlcCommunicationLibrary.Public.Exceptions.WrongInputDataException =>
+                        onPollingFailure.Invoke(new DeviceInfo(WrongInputDataErrorTitle, WrongInputDataErrorMessage)),
+                    OperationCanceledException => Task.CompletedTask, // ignore cancellation
+                    _ => onPollingFailure.Invoke(new DeviceInfo(ConnectionErrorTitle, exception.Message))
+                },
+                token);
+    }
+
+    /// <summary>
+    /// Waits 2000 ms and then asks the sender to run Poll again, which gives the fixed two-second
+    /// polling interval.
+    /// </summary>
+    private void StartNext(IAgent sender, CancellationToken token)
+    {
+        _delayService
+            .Delay(2000, token)
+            .ContinueWith(_ => sender.Send(new ContinuePolling(Poll)));
+    }
+
+    /// <summary>
+    /// Checks the address and port text before any network call, so bad input fails at once with a
+    /// readable error instead of a communication failure.
+    /// </summary>
+    private static Result<(IPAddress Ip, int Port)> ParseSetting(string ip, string port)
+    {
+        if (!IPAddress.TryParse(ip, out var ipAddress))
+            return new Result<(IPAddress Ip, int Port)>(new InvalidOperationException(InvalidIpAddress));
+
+        // Only the integer format is checked here; a number outside the valid port range still
+        // passes.
+        if (!int.TryParse(port, out var portNumber))
+            return new Result<(IPAddress Ip, int Port)>(new InvalidOperationException(InvalidPort));
+        return new ValueTuple<IPAddress, int>(ipAddress, portNumber);
+    }
+}

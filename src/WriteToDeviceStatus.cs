@@ -1,0 +1,10 @@
+namespace DeviceCommunication;
+
+/// <summary>
+/// ToBeContinued means the result is sent later.
+/// </summary>
+internal enum WriteToDeviceStatus
+{
+    Ok,
+    ToBeContinued
+}
