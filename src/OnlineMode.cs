@@ -242,7 +242,7 @@ internal sealed partial class OnlineMode : BaseAgent
             .Tap(_ => RemovePreparedValueBy(ev.VariableUId))
             .Tap(_ => _preparedForcedVariableUIds.Remove(ev.VariableUId))
             .Where(_ => _preparedForcedVariableUIds.Count == 0)
-            .Then(_ => _messageBus.Send(new AllVariablesUnforcedEvent()));
+            .Tap(_ => _messageBus.Send(new AllVariablesUnforcedEvent()));
 
     /// <summary>
     /// Throws unless the variable is polled, currently in the force list, and a session is open.
@@ -430,6 +430,19 @@ internal sealed partial class OnlineMode : BaseAgent
                     .Map(_ => afterRemove.AddFirst(toReplace)).OrElse(() => afterRemove)
             )
             .OrElse(() => source);
+
+    /// <summary>
+    /// Returns the source without the value of that variable (matched by reference) when it is
+    /// present and removeFilter, if given, allows it; otherwise None.
+    /// </summary>
+    private static Option<FList<VariableValue>> FindAndRemove(
+        IVariable variable,
+        FList<VariableValue> source,
+        Func<VariableValue, bool>? removeFilter = null
+    ) =>
+        FindVariableValueByVariable(variable, source)
+            .Where(value => removeFilter?.Invoke(value) ?? true)
+            .Map(source.Remove);
 
     /// <summary>
     /// The all-written event fires only when this call emptied the queue, not when nothing was

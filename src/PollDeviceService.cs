@@ -98,6 +98,33 @@ internal partial class PollDeviceService : IPollDeviceService
     }
 
     /// <summary>
+    /// One polling cycle: the device at the address is asked whether it answers, the outcome goes to
+    /// the sender as a PollingResult (a success keeps the last auto-run flag), and unless cancelled
+    /// the next cycle is scheduled.
+    /// </summary>
+    private Task Poll(DeviceAddress address, IAgent sender, CancellationToken token)
+    {
+        return ParseSetting(address.IpAddress, address.Port)
+            .Bind(tuple => _rpcJsonCommunication.IsConnected(tuple.Ip, tuple.Port, token), token)
+            .Match(
+                plcInfo => sender.Send(PollingResult.AsSuccessful(
+                    plcInfo.Hostname,
+                    plcInfo.FirmwareVersion,
+                    plcInfo.Model,
+                    plcInfo.Modification,
+                    plcInfo.IsRunning,
+                    Prelude.None)),
+                exception => exception is OperationCanceledException
+                    ? Task.CompletedTask
+                    : sender.Send(PollingResult.AsFailure(ConnectionErrorTitle, exception.Message)),
+                token)
+            .Then(() =>
+            {
+                if (!token.IsCancellationRequested) StartNext(sender, token);
+            });
+    }
+
+    /// <summary>
     /// Checks the address and port text before any network call, so bad input fails at once with a
     /// readable error instead of a communication failure.
     /// </summary>

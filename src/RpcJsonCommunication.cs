@@ -42,7 +42,7 @@ internal class RpcJsonCommunication : IRpcJsonCommunication
                 password,
                 ipAddress,
                 port,
-                new DeviceInfo 
+                new PlcCommunicationLibrary.Domain.DeviceInfo 
                 {
                     TargetID = deviceSetting.TargetId,
                     TargetVersion = deviceSetting.TargetVersion,
