@@ -275,6 +275,7 @@ internal sealed partial class OnlineMode : BaseAgent
                     // With isForced false the entry is removed without being re-added, which
                     // unforces that variable.
                     var replaced = FindAndReplace(newValue, _forcedValuesOnDevice, addFilter: () => isForced)
+                        .Where(forcedOnDevice => forcedOnDevice != _forcedValuesOnDevice)
                         .Map(forcedOnDevice => _forcedValuesOnDevice = forcedOnDevice);
 
                     return replaced.Tap(forcedOnDevice => session.SymbolsIO.SetForceList(forcedOnDevice));

@@ -73,7 +73,7 @@ public class OnlineModeTests
         {
             await Task.Delay(300);
             while (Values.Reader.TryRead(out _)) { }
-            await Task.Delay(400);
+            await Task.Delay(1000);
             var names = new HashSet<string>();
             while (Values.Reader.TryRead(out var variable)) names.Add(variable.Name);
             return names;

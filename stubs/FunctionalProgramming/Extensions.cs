@@ -132,8 +132,7 @@ public static class ResultExtensions
     public static async Task Match<T>(this Task<Result<T>> task, Func<T, Task> onSuccess,
         Func<Exception, Task> onException, CancellationToken token = default)
     {
-        var result = await task;
-        if (result.IsSuccess && token.IsCancellationRequested) result = new OperationCanceledException(token);
+        var result = Cancelled(await task, token);
         await result.Match(onSuccess, onException);
     }
 
@@ -141,10 +140,13 @@ public static class ResultExtensions
     public static async Task<Result<T>> OnFailure<T>(this Task<Result<T>> task, Func<Exception, Task> action,
         CancellationToken token = default)
     {
-        var result = await task;
+        var result = Cancelled(await task, token);
         if (!result.IsSuccess) await action(result.Exception!);
         return result;
     }
+
+    private static Result<T> Cancelled<T>(Result<T> result, CancellationToken token) =>
+        result.IsSuccess && token.IsCancellationRequested ? new OperationCanceledException(token) : result;
 }
 
 public static class TaskThenExtensions
