@@ -275,7 +275,10 @@ public class OnlineModeTests
 
         await online.Send(new DisableOnlineModeCommand());
 
-        await online.Values.Reader.Completion.WaitAsync(TimeSpan.FromSeconds(5));
+        await Task.Run(async () =>
+        {
+            await foreach (var _ in online.Values.Reader.ReadAllAsync()) { }
+        }).WaitAsync(TimeSpan.FromSeconds(5));
         Assert.False(online.Controller.HasOpenSession);
         Assert.True((await online.Host.Ask(Enable("12", "Main"))).IsSuccess);
         await online.Send(new DisableOnlineModeCommand());
