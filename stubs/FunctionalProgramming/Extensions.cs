@@ -46,12 +46,6 @@ public static class OptionExtensions
     public static Option<T> Where<T>(this Option<T> option, Func<T, bool> predicate) =>
         option.IsSome && predicate(option.Value) ? option : Prelude.None;
 
-    public static Option<T> If<T>(this Option<T> option, Func<T, bool> predicate, Action<T> action) =>
-        option.Tap(value =>
-        {
-            if (predicate(value)) action(value);
-        });
-
     public static Task<Option<T>> If<T>(this Option<T> option, Func<T, bool> predicate, Func<T, Task> action) =>
         option.Tap(value => predicate(value) ? action(value) : Task.CompletedTask);
 
@@ -86,7 +80,10 @@ public static class OptionExtensions
         (await task).Where(predicate);
 
     public static async Task<Option<T>> If<T>(this Task<Option<T>> task, Func<T, bool> predicate, Action<T> action) =>
-        (await task).If(predicate, action);
+        (await task).Tap(value =>
+        {
+            if (predicate(value)) action(value);
+        });
 
     public static async Task<Option<T>> If<T>(this Task<Option<T>> task, Func<T, bool> predicate, Func<T, Task> action) =>
         await (await task).If(predicate, action);

@@ -35,8 +35,6 @@ public readonly struct Option<T>
     public static implicit operator Option<T>(T value) => value is null ? default : new Option<T>(value);
 
     public static implicit operator Option<T>(NoneOption _) => default;
-
-    public override string ToString() => IsSome ? $"Some({_value})" : "None";
 }
 
 /// <summary>A value or the exception that stood in its way.</summary>
