@@ -109,9 +109,8 @@ public static class ResultExtensions
     public static async Task<Result<TResult>> Bind<T, TResult>(this Result<T> result, Func<T, Task<Result<TResult>>> bind,
         CancellationToken token = default)
     {
-        if (!result.IsSuccess) return result.Exception!;
-        if (token.IsCancellationRequested) return new OperationCanceledException(token);
-        return await bind(result.Value);
+        result = Cancelled(result, token);
+        return result.IsSuccess ? await bind(result.Value) : result.Exception!;
     }
 
     public static async Task<Result<TResult>> Bind<T, TResult>(this Task<Result<T>> task,
