@@ -88,13 +88,13 @@ internal partial class PollDeviceService : IPollDeviceService
 
     /// <summary>
     /// Waits 2000 ms and then asks the sender to run Poll again, which gives the fixed two-second
-    /// polling interval.
+    /// polling interval. The message carries this cycle's token, so the sender can tell its loop.
     /// </summary>
     private void StartNext(IAgent sender, CancellationToken token)
     {
         _delayService
             .Delay(2000, token)
-            .ContinueWith(_ => sender.Send(new ContinuePolling(Poll)));
+            .ContinueWith(_ => sender.Send(new ContinuePolling(Poll, token)));
     }
 
     /// <summary>

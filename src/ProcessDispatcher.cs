@@ -1,3 +1,4 @@
+using System.Threading;
 using System.Threading.Tasks;
 using AgentModel;
 using AgentModel.Contract;
@@ -27,6 +28,7 @@ internal class ProcessDispatcher : BaseReplyAgent
     private DeviceSetting _deviceSetting;
     private DeviceInfo _deviceInfo;
     private DevicePollingState _devicePollingState;
+    private CancellationToken _pollingToken;
 
     public ProcessDispatcher(IAgent<System.Exception> errorHandler,
         IAgent<LogMessage> logAgent,
@@ -121,6 +123,10 @@ internal class ProcessDispatcher : BaseReplyAgent
 
     private Task Handle(ContinuePolling c)
     {
+        // Only the loop of the latest start or cycle goes on: a cycle that an older loop left
+        // pending when polling was started again ends here.
+        if (c.Token != _pollingToken) return Task.CompletedTask;
+
         switch (_devicePollingState)
         {
             case DevicePollingState.Stopped:
@@ -140,7 +146,7 @@ internal class ProcessDispatcher : BaseReplyAgent
         // Started is the only state that leads to another poll; Stopped and Paused end the loop
         // here.
         return _cancellationManager.CreateCancellationSource().Using(cancellation =>
-            c.Poll.Invoke(new DeviceAddress(_deviceSetting.IpAddress, _deviceSetting.Port), Self, cancellation.Token));
+            c.Poll.Invoke(new DeviceAddress(_deviceSetting.IpAddress, _deviceSetting.Port), Self, _pollingToken = cancellation.Token));
     }
 
     private void Handle(UpdateDeviceSetting c)
@@ -166,7 +172,7 @@ internal class ProcessDispatcher : BaseReplyAgent
                     c.Login,
                     c.Password,
                     OnPollingFailed,
-                    cancellation.Token))));
+                    _pollingToken = cancellation.Token))));
     }
 
     private Task Handle(WriteProjectToDeviceCommand c)

@@ -96,4 +96,23 @@ public class DevicePollingTests
         await host.Start(controller.Port);
         Assert.Equal("plc-line-1", (await host.WaitFor<DeviceConnectedEvent>(2)).DeviceName);
     }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task AStartWithinACycleLeavesASinglePollingLoop(bool pauseFirst)
+    {
+        var controller = TestHost.Controller(pauseFirst ? 12006 : 12007);
+        var host = new TestHost();
+        await host.Start(controller.Port);
+        await host.WaitFor<DeviceConnectedEvent>();
+
+        if (pauseFirst) await host.Bus.Send(new PauseDevicePollingCommand());
+        await host.Start(controller.Port);
+        await host.WaitFor<DeviceConnectedEvent>(2);
+        await host.Bus.Send(new PauseDevicePollingCommand());
+        await Task.Delay(4500);
+
+        Assert.Single(host.All<DevicePollingPausedEvent>());
+    }
 }
