@@ -18,10 +18,9 @@ internal class RpcJsonCommunication : IRpcJsonCommunication
 {
     private readonly IPLCCommunicationLibrary _communication;
     /// <summary>
-    /// TimeSpan.FromSeconds(30000) is 30000 seconds, about 8 hours 20 minutes, and it is passed as
-    /// the timeout to Login and IsConnected.
+    /// 30000 ms, 30 seconds, passed as the timeout to Login and IsConnected.
     /// </summary>
-    private readonly TimeSpan _defaultTimeOut = TimeSpan.FromSeconds(30000);
+    private readonly TimeSpan _defaultTimeOut = TimeSpan.FromMilliseconds(30000);
 
     public RpcJsonCommunication(IPLCCommunicationLibrary communication)
     {

@@ -54,6 +54,18 @@ public class DevicePollingTests
     }
 
     [Fact]
+    public async Task AControllerThatDoesNotAnswerFailsTheStartOnceTheTimeoutRunsOut()
+    {
+        TestHost.Controller(12008).Answering = false;
+        var host = new TestHost();
+
+        await host.Start(12008);
+
+        var failed = await host.WaitFor<StartPollingFailedEvent>(seconds: 40);
+        Assert.Equal(CommunicationTimeoutErrorTitle, failed.ErrorTitle);
+    }
+
+    [Fact]
     public async Task PollingGoesOnAndReportsOnlyChanges()
     {
         var controller = TestHost.Controller(12003);

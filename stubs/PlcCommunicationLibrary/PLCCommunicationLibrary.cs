@@ -54,8 +54,14 @@ namespace PlcCommunicationLibrary.Public
             return controllers;
         }
 
-        public Task<IPlcInfo> IsConnected(IPAddress ipAddress, int port, TimeSpan timeout, CancellationToken token) =>
-            Task.FromResult<IPlcInfo>(Find(ipAddress, port));
+        /// <summary>A controller that takes no calls lets the caller wait out its timeout, as a real link does.</summary>
+        public async Task<IPlcInfo> IsConnected(IPAddress ipAddress, int port, TimeSpan timeout, CancellationToken token)
+        {
+            var controller = Find(ipAddress, port);
+            if (controller.Answering) return controller;
+            await Task.Delay(timeout, token);
+            throw new CommunicationTimeoutException($"No answer from {ipAddress}:{port} within {timeout}.");
+        }
 
         public Task<PlcCommunicationSession> Login(string username, string password, IPAddress ipAddress, int port,
             DeviceInfo deviceInfo, TimeSpan timeout, CancellationToken token)
@@ -137,6 +143,9 @@ namespace PlcCommunicationLibrary.Public
 
         /// <summary>False takes the controller off the network until it is set again.</summary>
         public bool Reachable { get; set; } = true;
+
+        /// <summary>False keeps the controller on the network, but IsConnected gets no answer from it.</summary>
+        public bool Answering { get; set; } = true;
 
         public Dictionary<string, byte[]> Files { get; } = new();
         public bool HasOpenSession => Session is not null;
