@@ -128,9 +128,14 @@ namespace DeviceCommunication
             {
                 
                 byte[] ReceivedString = new byte[mbSession.ReceiveBufferSize];
-                mbSession.Receive(ReceivedString);
-                int lastValidByte = Array.FindLastIndex(ReceivedString, b => b != 0);
-                Array.Resize(ref ReceivedString, lastValidByte + 1);
+                int receivedCount = mbSession.Receive(ReceivedString);
+                if (receivedCount == 0)
+                {
+                    // The peer closed the connection, so no newline can come any more.
+                    throw new SocketException((int)SocketError.ConnectionReset);
+                }
+
+                Array.Resize(ref ReceivedString, receivedCount);
                 for (int count = 0; count < ReceivedString.Length; count++)
                 {
                     if (ReceivedString[count] == 0x0a)
@@ -154,8 +159,8 @@ namespace DeviceCommunication
         {
             List<byte> AccumulatedString = new List<byte>();
             byte[] ReceivedString = new byte[mbSession.ReceiveBufferSize];
-            mbSession.Receive(ReceivedString);
-            for (int count = 0; count < ReceivedString.Length; count++)
+            int receivedCount = mbSession.Receive(ReceivedString);
+            for (int count = 0; count < receivedCount; count++)
             {
                 if (ReceivedString[count] == 0x0a)
                 {
@@ -376,7 +381,7 @@ namespace DeviceCommunication
 
                     if (dataToWrite.ToLowerInvariant().Contains(":sim:prof:type") && dataToWrite.ToLowerInvariant().Contains("batt"))
                     {
-                        this.battSimTable = data.Split(' ')[1].Contains("1") ? true : false;
+                        this.battSimTable = dataToWrite.Split(' ').ElementAtOrDefault(1)?.Contains("1") ?? this.battSimTable;
                     }
 
                     Thread.Sleep(100);
@@ -630,6 +635,7 @@ namespace DeviceCommunication
             catch (SocketException scEx)
             {
                 mbSession.Dispose();
+                mbSession = null;
                 throw new DeviceConnectionException() { Message = "Connection Lost" };
             }
             catch (Exception ex)
@@ -637,7 +643,10 @@ namespace DeviceCommunication
                 if (mbSession != null)
                 {
                     mbSession.Dispose();
+                    mbSession = null;
                 }
+
+                throw;
             }
 
             return modelInfo;
@@ -791,6 +800,7 @@ namespace DeviceCommunication
         /// <param name="timeout">Time Out time to be set.</param>
         public void SetConnectionTimeout(int timeout)
         {
+            this.timeOut = timeout;
             this.mbSession.ReceiveTimeout = timeout;
         }
 
@@ -1005,7 +1015,7 @@ namespace DeviceCommunication
                 deviceInfo.Manufacturer = responseItems[0].Replace("\n", string.Empty);
                 deviceInfo.Model = responseItems[1].Replace("\n", string.Empty);
                 deviceInfo.SerialNo = responseItems[2].Replace("\n", string.Empty);
-                deviceInfo.FirmWareRevision = responseItems[4].Replace("\"\n", string.Empty);
+                deviceInfo.FirmWareRevision = responseItems[3].Replace("\"\n", string.Empty);
             }
 
             return deviceInfo;
@@ -1021,7 +1031,7 @@ namespace DeviceCommunication
                 deviceInfo.Manufacturer = responseItems[0].Replace("\n", string.Empty);
                 deviceInfo.Model = responseItems[1].Replace("\n", string.Empty);
                 deviceInfo.SerialNo = responseItems[2].Replace("\n", string.Empty);
-                deviceInfo.FirmWareRevision = responseItems[4].Replace("\"\n", string.Empty);
+                deviceInfo.FirmWareRevision = responseItems[3].Replace("\"\n", string.Empty);
             }
 
             return deviceInfo;
