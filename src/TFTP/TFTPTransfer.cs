@@ -16,7 +16,6 @@ namespace DeviceCommunication.TFTP
         private System.Net.Sockets.NetworkStream stream;
         Tftp.Net.TftpServer server;
         public static string ServerDirectory;
-        FileStream firmwareFile;
         public event PropertyChangedEventHandler PropertyChanged;
         ObservableCollection<string> ipList;
         #endregion
@@ -112,7 +111,7 @@ namespace DeviceCommunication.TFTP
            
             
 
-                 firmwareFile = new FileStream(requestedFile.FullName, FileMode.Open);
+                 FileStream firmwareFile = new FileStream(requestedFile.FullName, FileMode.Open);
                 StartTransfer(transfer, firmwareFile);
            
 
@@ -129,6 +128,9 @@ namespace DeviceCommunication.TFTP
             transfer.OnProgress += new TftpProgressHandler(transfer_OnProgress);
             transfer.OnError += new TftpErrorHandler(transfer_OnError);
             transfer.OnFinished += new TftpEventHandler(transfer_OnFinished);
+
+            //each transfer keeps its own stream, so an error closes only that one
+            transfer.UserContext = stream;
 
             //start transfer
             transfer.Start(stream);
@@ -154,9 +156,9 @@ namespace DeviceCommunication.TFTP
         {
             OutputTransferStatus(transfer, "Error: " + error);
 
-            if (firmwareFile != null)
+            if (transfer.UserContext is Stream transferStream)
             {
-                this.firmwareFile.Close();
+                transferStream.Close();
             }
         }
 
@@ -203,6 +205,7 @@ namespace DeviceCommunication.TFTP
             catch (Exception ex)
             {
                 Logging.Logger.Log(ex, ex.Message);
+                throw;
             }
         }
 
