@@ -285,7 +285,7 @@ internal sealed partial class OnlineMode : BaseAgent
                 wasEmpty => wasEmpty && !_forcedValuesOnDevice.IsEmpty,
                 _ => _messageBus.Send(new ForcedOnlineVariableDiscoveredEvent())
             )
-            .If(_ => _forcedValuesOnDevice.IsEmpty, _ => _messageBus.Send(new AllVariablesUnforcedEvent()))
+            .If(wasEmpty => !wasEmpty && _forcedValuesOnDevice.IsEmpty, _ => _messageBus.Send(new AllVariablesUnforcedEvent()))
             .Ignore();
 
     /// <summary>

@@ -39,7 +39,7 @@ internal partial class PollDeviceService : IPollDeviceService
 
         // The chain stops at the first failing step, so login is tried only after the device
         // answers, and the auto-run flag is read only with a live session that is then logged out
-        // again.
+        // again, whether the read succeeds or fails.
         return ParseSetting(settings.IpAddress, settings.Port)
             .Bind(tuple => _rpcJsonCommunication.IsConnected(tuple.Ip, tuple.Port, token), token)
             .Bind(
@@ -48,6 +48,7 @@ internal partial class PollDeviceService : IPollDeviceService
                     .Bind(
                         session => _rpcJsonCommunication
                             .IsAutoRunEnabled(session, token)
+                            .OnFailure(_ => _rpcJsonCommunication.Logout(session, token), token)
                             .Bind(
                                 isAutoRunEnabled => _rpcJsonCommunication
                                     .Logout(session, token)
