@@ -138,6 +138,6 @@ internal partial class PollDeviceService : IPollDeviceService
         // passes.
         if (!int.TryParse(port, out var portNumber))
             return new Result<(IPAddress Ip, int Port)>(new InvalidOperationException(InvalidPort));
-        return new ValueTuple<IPAddress, int>(ipAddress, portNumber);
+        return (ipAddress, portNumber);
     }
 }

@@ -3,10 +3,8 @@ using System.Threading.Tasks;
 using AgentModel;
 using AgentModel.Contract;
 using AgentModel.Implementations;
-using DeviceCommunication.Messages.CommandResults;
 using FunctionalProgramming;
 using MessageBus;
-using MessageBus.MessageHeaders;
 using DeviceCommunication.Messages;
 using DeviceCommunication.Messages.Commands;
 using DeviceCommunication.Messages.Events;
@@ -182,7 +180,7 @@ internal class ProcessDispatcher : BaseReplyAgent
                 _deviceSetting, 
                 c.Files,
                 c.FileNames,
-                ((Command<ReturnAddressHeader<WriteProjectToDeviceResult>>)c).Header,
+                c.Header,
                 this,
                 cancellation.Token)));
     }
