@@ -21,6 +21,6 @@ namespace DeviceCommunication
         Task PollVariableValues(PlcCommunicationSession session, ImmutableArray<PollingVariable> pollingVariables,
                                                 Channel<OnlineVariable> channel, FList<Guid> forcedVariableUIds, IAgent sender);
 
-        internal Task<IEnumerable<VariableValue>> PollForcedVariablesByPrograms(IEnumerable<IVariable> programNames, PlcCommunicationSession session);
+        internal Task<IEnumerable<VariableValue>> PollForcedVariablesByPrograms(IEnumerable<IVariable> programs, PlcCommunicationSession session);
     }
 }

@@ -159,11 +159,11 @@ internal sealed partial class OnlineMode : BaseAgent
     /// </summary>
     private Task Handle(ContinuePollVariables c) =>
         _onlineSession.Tap(session => _pollingVariables.AsOption().IfElse(
-                locations => locations.Count == 0,
+                pollingVariables => pollingVariables.Count == 0,
                 _ => _variableChannel.Tap(channel => channel.Writer.TryComplete()).AsTask(),
                 _ => _variableChannel
                     .Where(channel => !channel.Reader.Completion.IsCompleted)
-                    .Map(channel => (channel, _forcedValuesOnDevice.Aggregate(FList<Guid>.Empty,
+                    .Map(channel => (channel, forcedVariableUIds: _forcedValuesOnDevice.Aggregate(FList<Guid>.Empty,
                         (result, value) => FindPollingVariableBy(value.Variable).Match(
                             forced => result.AddFirst(forced.UniqueId),
                             () => result
@@ -175,7 +175,7 @@ internal sealed partial class OnlineMode : BaseAgent
                             // The snapshot of polling variables is taken here, so variables added
                             // or removed while this call runs take effect only on the next pass.
                             await _pollOnlineVariableService.PollVariableValues(session, _pollingVariables.Values.ToImmutableArray(),
-                                tuple.channel, tuple.Item2, Self);
+                                tuple.channel, tuple.forcedVariableUIds, Self);
                             await _delayService.Delay(100);
                         }
                     )

@@ -53,7 +53,7 @@ internal sealed class PollOnlineVariableService : IPollOnlineVariableService
             .Map(async variables => await session.SymbolsIO.ReadValues(variables))
             .Tap(values => values
                 .ForEach(value => FindPollingVariableBy(value, pollingVariables)
-                    .Map(polling => (polling, forcedVariableUIds.Contains(polling.UniqueId)))
+                    .Map(polling => (polling, isForced: forcedVariableUIds.Contains(polling.UniqueId)))
                     .Tap(async tuple =>
                     {
                         await channel.Writer.WriteAsync(
@@ -65,7 +65,7 @@ internal sealed class PollOnlineVariableService : IPollOnlineVariableService
                                 tuple.polling.UniqueId,
                                 tuple.polling.OwnerUId,
                                 (await value.Variable.GetChildren()).Count > 0,
-                                tuple.Item2,
+                                tuple.isForced,
                                 value.Variable.IsValueVisible));
                     })))
             .Tap(_ => sender.Send(new ContinuePollVariables()))
