@@ -336,7 +336,7 @@ internal sealed partial class OnlineMode : BaseAgent
 
     private Task UpdateForcedVariablesFromDevice(IEnumerable<IVariable> programs, PlcCommunicationSession session) =>
         Prelude.Some(session)
-            .Map(async s => (await _pollOnlineVariableService.PollForcedVariablesByPrograms(programs, s)))
+            .Map(async s => await _pollOnlineVariableService.PollForcedVariablesByPrograms(programs, s))
             .Tap(forcedValues => _forcedValuesOnDevice = forcedValues.ToFList())
             .Ignore();
 

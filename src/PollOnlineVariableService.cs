@@ -29,7 +29,7 @@ internal sealed class PollOnlineVariableService : IPollOnlineVariableService
         ImmutableArray<string> programNames)
     {
         var variables = await session.SymbolsIO.GetVariables();
-        var list = new System.Collections.Generic.List<IVariable>();
+        var list = new List<IVariable>();
         foreach (var v in variables.Where(v => v.Area == AreaKind.Program && programNames.Contains(v.TypeName)))
             list.Add(v);
         
@@ -87,7 +87,7 @@ internal sealed class PollOnlineVariableService : IPollOnlineVariableService
     }
 
     private static Option<PollingVariable> FindPollingVariableBy(VariableValue variableValue,
-        System.Collections.Generic.IEnumerable<PollingVariable> pollingVariables)
+        IEnumerable<PollingVariable> pollingVariables)
     {
         // Matches by reference to the variable object. Two polling entries for the same variable
         // make SingleOrDefault throw instead of choosing one.

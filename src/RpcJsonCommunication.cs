@@ -64,7 +64,7 @@ internal class RpcJsonCommunication : IRpcJsonCommunication
 
     public Task<Result<bool>> IsApplicationRunning(PlcCommunicationSession session, CancellationToken token)
     {
-        return TryCatch(async () => { return (await _communication.HasRunnedApplication(session, token)); }, token);
+        return TryCatch(async () => { return await _communication.HasRunnedApplication(session, token); }, token);
     }
 
     public Task<Result<Unit>> StopApplication(PlcCommunicationSession session, CancellationToken token)
@@ -86,12 +86,12 @@ internal class RpcJsonCommunication : IRpcJsonCommunication
 
     public Task<Result<bool>> IsAutoRunEnabled(PlcCommunicationSession session, CancellationToken token)
     {
-        return TryCatch(async () => { return (await _communication.IsAutorunMode(session, token)); }, token);
+        return TryCatch(async () => { return await _communication.IsAutorunMode(session, token); }, token);
     }
 
     public Task<Result<IApplicationInformation>> AskApplicationInformation(PlcCommunicationSession session, TimeSpan sessionTimeout, CancellationToken token)
     {
-        return TryCatch(async () => { return (await _communication.AskApplicationInformation(session, sessionTimeout, token)); }, token);
+        return TryCatch(async () => { return await _communication.AskApplicationInformation(session, sessionTimeout, token); }, token);
     }
 
     /// <summary>

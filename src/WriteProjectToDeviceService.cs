@@ -106,11 +106,9 @@ internal class WriteProjectToDeviceService : IWriteProjectToDeviceService
                     {
                         // Stops the program only when it is running. Otherwise the chain continues
                         // with Unit.Default.
-                        Result<Unit> stopResult = isRunning
+                        return isRunning
                             ? await _rpcJsonCommunication.StopApplication(session, command.CancellationToken)
                             : Unit.Default;
-
-                        return stopResult;
                     })
                     .Bind(_ =>
                     {
