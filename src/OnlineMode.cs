@@ -25,7 +25,7 @@ using PluginsBridge.Messages.Events.OnlineMode;
 
 namespace DeviceCommunication;
 
-internal sealed partial class OnlineMode : BaseAgent
+internal sealed class OnlineMode : BaseAgent
 {
     private readonly IEnableOnlineModeService _enableOnlineModeService;
     private readonly ICancellationAgent _cancellationAgent;
@@ -296,7 +296,7 @@ internal sealed partial class OnlineMode : BaseAgent
     private Task UpdateAllForcedValuesOnDevice(PlcCommunicationSession session) =>
         Prelude.Some(session)
             .Tap(
-                c =>
+                _ =>
                 {
                     // The wrapped flag records whether the force list was empty before the
                     // changes, so the discovered and all-unforced events fire only on a real

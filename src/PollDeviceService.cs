@@ -10,7 +10,7 @@ using static DeviceCommunication.Properties.Resources;
 
 namespace DeviceCommunication;
 
-internal partial class PollDeviceService : IPollDeviceService
+internal class PollDeviceService : IPollDeviceService
 {
     private readonly IRpcJsonCommunication _rpcJsonCommunication;
     private readonly IDelayService _delayService;
